@@ -364,6 +364,9 @@ namespace Launcher
                 return canonicalPath;
             }
 
+            if (!ConfigReader.IsSecureTemplateAllowed(path))
+                return ResolveLegacyRandomLaunchTarget(path, canonicalPath);
+
             try
             {
                 string holdReason;
@@ -827,8 +830,11 @@ namespace Launcher
                     try
                     {
                         string actualPath = process.MainModule?.FileName ?? "";
+                        // Mono에서는 MainModule이 실행 파일이 아닌 런타임(mono-sgen)이라 Launcher 자신과 같다: 경로로 구분할 수 없다.
+                        string hostPath = Process.GetCurrentProcess().MainModule?.FileName ?? "";
                         if (!string.IsNullOrWhiteSpace(launchedProcessPath) &&
                             !string.IsNullOrWhiteSpace(actualPath) &&
+                            !string.Equals(actualPath, hostPath, StringComparison.OrdinalIgnoreCase) &&
                             !string.Equals(Path.GetFullPath(actualPath), Path.GetFullPath(launchedProcessPath), StringComparison.OrdinalIgnoreCase))
                         {
                             reason = "pid=" + launchedProcessId + " path mismatch actual=" + actualPath + ", expected=" + launchedProcessPath;
