@@ -98,7 +98,7 @@ namespace ScreenShare
 
                 // The Mat wraps the caller's memory without copying, so ptr must stay valid with
                 // rowPitch bytes per row until the conversion returns.
-                using (Mat bgraMat = new Mat(height, width, MatType.CV_8UC4, ptr, rowPitch))
+                using (Mat bgraMat = Mat.FromPixelData(height, width, MatType.CV_8UC4, ptr, rowPitch))
                 {
                     return EncodeBgraMatToYuv(bgraMat, width, height, ColorConversionCodes.BGRA2YUV_I420);
                 }
@@ -128,14 +128,15 @@ namespace ScreenShare
 
         unsafe static byte[] ConvertToYuvManual(IntPtr ptr, int width, int height, int rowPitch)
         {
-            // Same size as the OpenCV path: width*height luma bytes plus two planes of
-            // (width*height)/4. Integer division drops the remainder when a side is odd.
-            int len = (width * height) + (2 * ((width * height) / 4));
+            // Same size as the OpenCV path for even sides: width*height luma bytes plus two planes
+            // of one sample per 2x2 block, rounded up when a side is odd.
+            int chromaArea = ((width + 1) / 2) * ((height + 1) / 2);
+            int len = (width * height) + (2 * chromaArea);
             byte[] yuvData = new byte[len];
 
             int outputIndex = 0;
             int yIndex = width * height;
-            int vIndex = yIndex + (width * height) / 4;
+            int vIndex = yIndex + chromaArea;
 
             byte* bits = (byte*)ptr.ToPointer();
 
@@ -189,7 +190,7 @@ namespace ScreenShare
                     BitmapData bitmapData = bitmap.LockBits(rect, ImageLockMode.ReadOnly, pixelFormat);
                     try
                     {
-                        using (Mat colored = new Mat(height, width, MatType.CV_8UC4, bitmapData.Scan0, bitmapData.Stride))
+                        using (Mat colored = Mat.FromPixelData(height, width, MatType.CV_8UC4, bitmapData.Scan0, bitmapData.Stride))
                         {
                             return EncodeBgraMatToYuv(colored, width, height, ColorConversionCodes.BGRA2YUV_I420);
                         }
@@ -206,7 +207,7 @@ namespace ScreenShare
                     BitmapData bitmapData = bitmap.LockBits(rect, ImageLockMode.ReadOnly, pixelFormat);
                     try
                     {
-                        using (Mat colored = new Mat(height, width, MatType.CV_8UC3, bitmapData.Scan0, bitmapData.Stride))
+                        using (Mat colored = Mat.FromPixelData(height, width, MatType.CV_8UC3, bitmapData.Scan0, bitmapData.Stride))
                         {
                             return EncodeBgraMatToYuv(colored, width, height, ColorConversionCodes.BGR2YUV_I420);
                         }
@@ -239,7 +240,7 @@ namespace ScreenShare
             int width = bmp.Width;
             int height = bmp.Height;
             int area = width * height;
-            int chromaArea = area / 4;
+            int chromaArea = ((width + 1) / 2) * ((height + 1) / 2);
             int len = area + (2 * chromaArea);
             byte[] yuvData = new byte[len];
 
@@ -253,6 +254,7 @@ namespace ScreenShare
 
             for (int j = 0; j < height; j++)
             {
+                pixelIndex = j * bmpData.Stride;
                 bool evenRow = (j & 1) == 0;
                 for (int i = 0; i < width; i++)
                 {
@@ -601,7 +603,7 @@ namespace ScreenShare
             {
                 if ((width & 1) == 0 && (height & 1) == 0)
                 {
-                    using (Mat bgraMat = new Mat(height, width, MatType.CV_8UC4, intPtr, rowPitch))
+                    using (Mat bgraMat = Mat.FromPixelData(height, width, MatType.CV_8UC4, intPtr, rowPitch))
                     {
                         if (DispatchBgraMatAsRgbaI420(bgraMat, width, height, ColorConversionCodes.BGRA2YUV_I420))
                             return;
@@ -616,6 +618,30 @@ namespace ScreenShare
             // Used when a side is odd or native dispatch failed: the managed conversion copies
             // into a byte array.
             SendFrame(ConvertToYuvPtr(intPtr, width, height, rowPitch), width, height);
+        }
+
+        public void SendFrame(byte[] i420, int width, int height)
+        {
+            if (UseNextEngine)
+            {
+                I420Frame?.Invoke(i420, width, height);
+                return;
+            }
+
+            // The array holds the Y plane, then U, then V, each without row padding.
+            int chromaWidth = (width + 1) / 2;
+            GCHandle handle = GCHandle.Alloc(i420, GCHandleType.Pinned);
+            try
+            {
+                IntPtr y = handle.AddrOfPinnedObject();
+                IntPtr u = y + width * height;
+                IntPtr v = u + chromaWidth * ((height + 1) / 2);
+                video_source.SendFrame(new VideoFrame(y, u, v, IntPtr.Zero, width, chromaWidth, chromaWidth, 0, width, height, 0, -1L));
+            }
+            finally
+            {
+                handle.Free();
+            }
         }
 
         void BlinkCursorPixel(Bitmap bmp)
@@ -684,7 +710,7 @@ namespace ScreenShare
             try
             {
                 bitmapData = bmp.LockBits(new Rectangle(0, 0, bmp.Width, bmp.Height), ImageLockMode.ReadOnly, pixelFormat);
-                using (Mat sourceMat = new Mat(bmp.Height, bmp.Width, matType, bitmapData.Scan0, bitmapData.Stride))
+                using (Mat sourceMat = Mat.FromPixelData(bmp.Height, bmp.Width, matType, bitmapData.Scan0, bitmapData.Stride))
                 {
                     return DispatchBgraMatAsRgbaI420(sourceMat, bmp.Width, bmp.Height, conversionCode);
                 }

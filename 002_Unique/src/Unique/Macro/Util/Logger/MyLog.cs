@@ -156,7 +156,7 @@ namespace Unique.Macro.Util.Logger
 
             string dir = UniquePath.PATH_LOG_FOLDER;
 
-            string filename = dir + (!string.IsNullOrWhiteSpace(logFileName) ? logFileName : name) + ".txt";
+            string filename = System.IO.Path.Combine(dir, (!string.IsNullOrWhiteSpace(logFileName) ? logFileName : name) + ".txt");
 
             LastfilePath = filename;
 
