@@ -9,17 +9,15 @@ using Xunit;
 // Launcher.exe를 사용자처럼 실행한다: 가짜 클라이언트가 있는 폴더에서 mono로 시작.
 sealed class LauncherRun : IDisposable
 {
-    public readonly string Dir = Util.Temp();
+    public readonly string Dir = Util.Install();
     Process launcher;
 
+    // clientName: 가짜 클라이언트를 둘 이름, null이면 설치된 RemoteT.exe 그대로
     public LauncherRun(string clientName = "RemoteT.exe")
     {
-        foreach (string file in Directory.GetFiles(Util.Here).Where(f => Path.GetFileName(f).StartsWith("Launcher.exe")
-            || Path.GetFileName(f).StartsWith("ICSharpCode") || Path.GetFileName(f).StartsWith("System.")))
-            File.Copy(file, P(Path.GetFileName(file)));
-        Directory.CreateDirectory(P("설정"));
-        File.Copy(Path.Combine(Util.Here, "설정", "basic.txt"), P("설정/basic.txt"));
-        if (clientName != null) File.Copy(Util.FakeClient, P(clientName));
+        if (clientName == null) return;
+        File.Delete(P("RemoteT.exe"));
+        File.Copy(Util.FakeClient, P(clientName));
     }
 
     public string P(string name) => Path.Combine(Dir, name);

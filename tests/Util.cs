@@ -30,6 +30,21 @@ static class Util
         return condition();
     }
 
+    // 설치된 것처럼 프로그램들을 폴더에 복사한다(OpenCV 네이티브 라이브러리는 빼고: 관리 코드 경로가 대신한다).
+    public static string Install()
+    {
+        string dir = Temp();
+        foreach (string file in Directory.GetFiles(Here).Where(f => f.EndsWith(".dll") || f.EndsWith(".exe") || f.EndsWith(".exe.config")))
+            File.Copy(file, Path.Combine(dir, Path.GetFileName(file)));
+        Directory.CreateDirectory(Path.Combine(dir, "설정"));
+        File.Copy(Path.Combine(Here, "설정", "basic.txt"), Path.Combine(dir, "설정", "basic.txt"));
+        return dir;
+    }
+
+    // Mono의 WinForms는 GTK 2를, OpenCV는 GTK 3을 불러온다. GTK 3이 먼저 들어온 프로세스에 GTK 2가 오면
+    // 프로세스가 끝나므로, OpenCV를 쓰는 테스트는 프로그램처럼 WinForms를 먼저 띄운다.
+    public static void WinFormsBeforeOpenCv() => System.Windows.Forms.Screen.PrimaryScreen.ToString();
+
     public static Process Mono(string exe, string args)
     {
         var psi = new ProcessStartInfo("mono", "\"" + exe + "\" " + args)
