@@ -129,6 +129,34 @@ public class LauncherJobTests
     }
 }
 
+[Collection("processes")]
+public class EndToEndTests
+{
+    [Fact]
+    public void Launcher_StartsTheBuiltRemoteTWithALoginAndClosesItself()
+    {
+        using (var run = new LauncherRun(null))
+        {
+            run.Start();
+            Assert.True(run.Exited(60), "launcher did not close\n" + run.Log);
+            string log = run.Log;
+            Assert.Contains("Launching: " + run.P("RemoteT.exe"), log);
+            Assert.Contains("Arguments: ALogin", log);
+            Assert.Contains("RemoteT process is alive", log);
+            int pid = int.Parse(System.Text.RegularExpressions.Regex.Match(log, "PID: (\\d+)").Groups[1].Value);
+            try
+            {
+                Assert.False(Process.GetProcessById(pid).HasExited);
+                Assert.Contains("[ScreenSource] ctor", File.ReadAllText(Directory.GetFiles(run.P("로그")).Single()));
+            }
+            finally
+            {
+                Util.Kill(pid);
+            }
+        }
+    }
+}
+
 // PE 머리만 있는 최소 이미지
 static class Pe
 {

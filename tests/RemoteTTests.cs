@@ -260,3 +260,63 @@ public class YuvConversionTests
         Assert.Equal(new byte[] { 240, 0, 90, 90, 7, 9 }, ScreenSource.IncreaseSharpnessInYuv(new byte[] { 250, 5, 100, 100, 7, 9 }, 2, 2, -10));
     }
 }
+
+[Collection("screen")]
+public class PipeCommandTests
+{
+    readonly string pipe = "rt" + Guid.NewGuid().ToString("N").Substring(0, 8);
+
+    // Mono는 파이프를 유닉스 소켓으로 흉내 낸다: 서버가 이전 연결을 닫는 사이에 붙은 클라이언트는 끊기므로 다시 붙는다.
+    string Ask(string line)
+    {
+        for (int attempt = 0; ; attempt++)
+        {
+            try
+            {
+                using (var client = new System.IO.Pipes.NamedPipeClientStream(".", pipe, System.IO.Pipes.PipeDirection.InOut))
+                {
+                    client.Connect(5000);
+                    new StreamWriter(client, new System.Text.UTF8Encoding(false)) { AutoFlush = true }.WriteLine(line);
+                    string answer = new StreamReader(client).ReadLine();
+                    if (answer != null || attempt == 20) return answer;
+                }
+            }
+            catch (IOException) when (attempt < 20)
+            {
+            }
+            Thread.Sleep(50);
+        }
+    }
+
+    [Fact]
+    public void Commands_AreAnsweredForOneClientAfterAnother()
+    {
+        using (var app = new RemoteTApp(pipe, Color.Black))
+        {
+            Assert.Equal("FAIL", Ask("monitor 0"));
+            Assert.Equal("FAIL", Ask("monitor 7"));
+            Assert.Equal("OK", Ask("game 4660 10 20 300 200"));
+            MainForm form = app.Form;
+            Assert.True(form.g_is_GameRemoteMode);
+            Assert.Equal(new IntPtr(4660), form.g_game_hwnd);
+            Assert.Equal(new[] { 10, 20, 300, 200 }, new[] { form.g_game_startx, form.g_game_starty, form.g_game_gameWidth, form.g_game_gameHeight });
+            Assert.Equal("OK", Ask("game off"));
+            Assert.False(form.g_is_GameRemoteMode);
+            Assert.Equal("Unknown command", Ask("reboot"));
+            Assert.Equal("Invalid request", Ask(""));
+            Assert.Equal("ERR", Ask("monitor one"));
+            Assert.StartsWith("stage=", Ask("diag"));
+        }
+    }
+
+    [Fact]
+    public void Diag_ShowsUseFlagAndChangedFlagBeforeAndAfterOpen()
+    {
+        string before = null;
+        using (var app = new RemoteTApp(pipe, Color.Black, form => before = Ask("diag")))
+        {
+            Assert.Contains("useFlag=True changedFlag=False track=True", before);
+            Assert.True(Util.WaitFor(() => Ask("diag").Contains("useFlag=True changedFlag=True track=False"), 10));
+        }
+    }
+}

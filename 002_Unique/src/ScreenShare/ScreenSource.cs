@@ -863,8 +863,8 @@ namespace ScreenShare
                 ageMs,
                 thread == null ? -1 : thread.ManagedThreadId,
                 thread != null && thread.IsAlive,
-                _usagedownflag,
                 _useflag,
+                _usagedownflag,
                 _track == null);
         }
 
