@@ -100,12 +100,10 @@ namespace Relywisdom
     {
         protected VideoTrack _track;
 
+        // The name labels the source in the real library; the stand-in has no use for it.
         protected ILocalMediaSource(string name)
         {
-            Name = name;
         }
-
-        public string Name { get; }
 
         public event Action<bool> Changed;
 
