@@ -85,6 +85,32 @@ public class LauncherJobTests
         }
     }
 
+    // 서명이 검증되지 않는(Mono에서는 늘 그렇다) 업데이트를 되돌리다 복사가 한 번 실패해도, 재시도는 첫 백업으로 되돌려 그것을 띄운다.
+    [Fact]
+    public void Update_RollbackRetryRestoresTheFirstBackupAndLaunchesIt()
+    {
+        using (var run = new LauncherRun())
+        {
+            byte[] good = File.ReadAllBytes(run.P("RemoteT.exe"));
+            BitConverter.GetBytes(400L + (16L << 32)).CopyTo(good, BitConverter.ToInt32(good, 60) + 24 + 128);
+            File.WriteAllBytes(run.P("RemoteT.exe"), good);
+            using (var zip = new System.IO.Compression.ZipArchive(File.Create(run.P("update_client.zip")), System.IO.Compression.ZipArchiveMode.Create))
+            using (Stream entry = zip.CreateEntry("RemoteT.exe").Open())
+                entry.Write(Pe.Image(0x10B, true), 0, 512);
+            Directory.CreateDirectory(run.P("LOG"));
+            run.Start();
+            Assert.True(Util.WaitFor(() => run.Log.Contains("end backup RemoteT.exe"), 20), run.Log);
+            File.Delete(run.P("RemoteT.exe.bak"));
+            Directory.CreateDirectory(run.P("RemoteT.exe.bak"));
+            Assert.True(Util.WaitFor(() => run.Log.Contains("(Retry 1/5)"), 20), run.Log);
+            Directory.Delete(run.P("RemoteT.exe.bak"));
+            File.WriteAllBytes(run.P("RemoteT.exe.bak"), good);
+            Assert.Equal("RemoteT.exe", run.Client()[0]);
+            Assert.Equal(good, File.ReadAllBytes(run.P("RemoteT.exe")));
+            Assert.Contains("Rollback completed", run.Log);
+        }
+    }
+
     [Fact]
     public void LaunchTarget_SecurityWithoutAllowanceStartsAFreshRandomCopy()
     {

@@ -309,6 +309,23 @@ public class PipeCommandTests
         }
     }
 
+    // 다른 서버가 이름을 쥐고 있으면 만들기가 매번 실패한다: 쉬어 가며 다시 해 보고, 이름이 풀리면 답한다.
+    [Fact]
+    public void Commands_WaitWithoutSpinningWhileAnotherServerHoldsThePipeName()
+    {
+        string logs = Path.Combine(Util.Here, "로그");
+        Func<int> errors = () => Directory.Exists(logs) ? Directory.GetFiles(logs).Sum(f => System.Text.RegularExpressions.Regex.Matches(File.ReadAllText(f), "IO init error").Count) : 0;
+        var holder = new System.IO.Pipes.NamedPipeServerStream(pipe, System.IO.Pipes.PipeDirection.InOut, 1);
+        int before = errors();
+        using (var app = new RemoteTApp(pipe, Color.Black))
+        {
+            Thread.Sleep(2000);
+            Assert.InRange(errors() - before, 1, 5);
+            holder.Dispose();
+            Assert.StartsWith("stage=", Ask("diag"));
+        }
+    }
+
     [Fact]
     public void Diag_ShowsUseFlagAndChangedFlagBeforeAndAfterOpen()
     {

@@ -162,6 +162,8 @@ namespace Launcher
                 status = WinVerifyTrust(IntPtr.Zero, WINTRUST_ACTION_GENERIC_VERIFY_V2, pWVTData);
 
                 // Cleanup WTD_STATEACTION_CLOSE
+                // The verify call wrote its state handle into the unmanaged copy, so it is read back.
+                data = (WINTRUST_DATA)Marshal.PtrToStructure(pWVTData, typeof(WINTRUST_DATA));
                 data.dwStateAction = WTD_STATEACTION_CLOSE;
                 // The structure is copied back in full so that the state handle written by the
                 // first call is still in place next to the new close action.
@@ -174,9 +176,14 @@ namespace Launcher
             finally
             {
                 // Freed in the finally block so the memory is released even if marshalling or the
-                // call throws; each pointer is zero until it is allocated.
+                // call throws; each pointer is zero until it is allocated. The file info's path
+                // string was copied to unmanaged memory too and is destroyed before its block.
                 if (pWVTData != IntPtr.Zero) Marshal.FreeHGlobal(pWVTData);
-                if (pFile != IntPtr.Zero) Marshal.FreeHGlobal(pFile);
+                if (pFile != IntPtr.Zero)
+                {
+                    Marshal.DestroyStructure(pFile, typeof(WINTRUST_FILE_INFO));
+                    Marshal.FreeHGlobal(pFile);
+                }
             }
 
             return status;

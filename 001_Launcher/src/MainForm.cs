@@ -32,6 +32,7 @@ namespace Launcher
         static extern IntPtr FindWindow(string lpClassName, string lpWindowName);
         private int count = 3;
         private int recount = 0;
+        private int rollbackRetryCount = 0;
         private int launchRetryCount = 0;
         private int launchedProcessId = 0;
         private string launchedProcessPath = "";
@@ -72,15 +73,15 @@ namespace Launcher
                 int myPid = Process.GetCurrentProcess().Id;
                 string query = string.Format("SELECT ParentProcessId FROM Win32_Process WHERE ProcessId = {0}",
                                              myPid);
-                ManagementObjectSearcher search = new ManagementObjectSearcher("root\\CIMV2", query);
-                ManagementObjectCollection results = search.Get();
+                using ManagementObjectSearcher search = new ManagementObjectSearcher("root\\CIMV2", query);
+                using ManagementObjectCollection results = search.Get();
 
-                var enumerator = results.GetEnumerator();
+                using var enumerator = results.GetEnumerator();
                 enumerator.MoveNext();
-                ManagementBaseObject queryObj = enumerator.Current;
+                using ManagementBaseObject queryObj = enumerator.Current;
                 uint parentPid = (uint)queryObj["ParentProcessId"];
 
-                Process parent = Process.GetProcessById((int)parentPid);
+                using Process parent = Process.GetProcessById((int)parentPid);
 
             }
             catch { }
@@ -143,13 +144,13 @@ namespace Launcher
                     bool didBackup = false;
                     bool shouldEnforceSignature = false;
 
-                    // Backup RemoteT.exe if signed
+                    // Backup RemoteT.exe if signed; a rollback retry keeps the backup of the first pass
                     bool hasEmbeddedSignature = RunLoggedStep("check embedded signature", () =>
                         File.Exists(remoteTPath) && AuthenticodeUtil.HasEmbeddedSignature(remoteTPath), false);
                     if (hasEmbeddedSignature)
                     {
                         shouldEnforceSignature = true;
-                        didBackup = RunLoggedStep("backup RemoteT.exe", () =>
+                        didBackup = rollbackRetryCount > 0 || RunLoggedStep("backup RemoteT.exe", () =>
                         {
                             File.Copy(remoteTPath, remoteTBackupPath, true);
                             return true;
@@ -211,9 +212,9 @@ namespace Launcher
                         }
                         catch (Exception sigEx)
                         {
-                            recount++;
-                            WriteLog($"[Launcher] ERROR: Rollback failed: {sigEx.Message} (Retry {recount}/5)");
-                            if (recount < 5)
+                            rollbackRetryCount++;
+                            WriteLog($"[Launcher] ERROR: Rollback failed: {sigEx.Message} (Retry {rollbackRetryCount}/5)");
+                            if (rollbackRetryCount < 5)
                             {
                                 tmr_프로세스종료확인.Enabled = true;
                                 return;

@@ -59,8 +59,10 @@ internal sealed class PipeServer : IDisposable
                 {
                     // The pipe is published so that Dispose can close it and unblock
                     // WaitForConnection from another thread.
+                    // A Dispose that ran before this point found no pipe, so the loop stops here.
                     lock (_serverLock)
                     {
+                        if (!_running) return;
                         _server = pipe;
                     }
 
@@ -105,11 +107,12 @@ internal sealed class PipeServer : IDisposable
             }
             catch (IOException ex)
             {
-                if (_running) MyLog.WriteLine("[PipeCmd] IO init error: " + ex.Message, LogType.UI);
+                // A pipe name held by another instance fails every time, so the retry waits.
+                if (_running) { MyLog.WriteLine("[PipeCmd] IO init error: " + ex.Message, LogType.UI); Thread.Sleep(1000); }
             }
             catch (Exception ex)
             {
-                if (_running) MyLog.WriteLine("[PipeCmd] server loop error: " + ex.Message, LogType.UI);
+                if (_running) { MyLog.WriteLine("[PipeCmd] server loop error: " + ex.Message, LogType.UI); Thread.Sleep(1000); }
             }
             finally
             {

@@ -12,8 +12,7 @@ using Unique.Macro.Util.Logger;
 using WindowsFormsApp1;
 
 /// <summary>
-/// All access to the shared DXGIManager goes through _managerLock, except CaptureNv12, which does
-/// not take the lock.
+/// All access to the shared DXGIManager goes through _managerLock.
 /// </summary>
 static class ScreenCapture
 {
@@ -159,7 +158,7 @@ static class ScreenCapture
                 // Capture fills.
                 using (var src = new OpenCvSharp.Mat(manager.Height, manager.Width, OpenCvSharp.MatType.CV_8UC4))
                 {
-                    bool ok = manager.Capture(src.Data, 1000);   // IntPtr 版 Capture
+                    bool ok = manager.Capture(src.Data, timeoutMs);   // IntPtr 版 Capture
                     if (!ok) return null;
 
                     // Resizes only when the width differs. If only the height differs, the frame
@@ -222,6 +221,8 @@ static class ScreenCapture
     [HandleProcessCorruptedStateExceptions, SecurityCritical]
     public static byte[] CaptureNv12(int targetWidth, int targetHeight)
     {
+        lock (_managerLock)
+        {
         try
         {
             if (manager == null) InitializeCapture();
@@ -270,6 +271,7 @@ static class ScreenCapture
         }
 
         return null;
+        }
     }
 
     /// <summary>

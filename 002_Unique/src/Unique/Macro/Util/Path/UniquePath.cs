@@ -276,9 +276,9 @@ namespace Unique.Macro.Util.Path
         {
             get
             {
-                // Uses a 12-hour clock with no AM/PM marker, so 01:05 and 13:05 give the same
-                // text, for example 03-14_01-05-09.
-                return DateTime.Now.ToString("MM-dd_hh-mm-ss");
+                // Uses a 24-hour clock, so 01:05 and 13:05 give different text, for example
+                // 03-14_13-05-09.
+                return DateTime.Now.ToString("MM-dd_HH-mm-ss");
             }
         }
 
