@@ -734,7 +734,7 @@ namespace Launcher
                     string processReason;
                     if (IsLaunchedProcessAlive(out processReason))
                     {
-                        // [2026-07-19] 프로세스는 살아 있는데 startup map만 없으면 Launcher가 다시 띄워 2개가 될 수 있으므로 닫는다.
+                        // 프로세스는 살아 있는데 startup map만 없으면 Launcher가 다시 띄워 2개가 될 수 있으므로 닫는다.
                         if (IsTemplateLaunchTarget()) ConfigReader.ClearHandoffHold(GetRunFolderName());
                         ClearUpdateInProgress();
                         WriteLog("RemoteT process is alive but startup MemoryMappedFile was not found; closing Launcher to avoid restart loop. alive=" + processReason + ", lastError=" + ex.Message);
@@ -997,7 +997,7 @@ namespace Launcher
         {
             try
             {
-                // [ErrorReporting] 로그 폴더가 삭제되어도 Launcher가 죽지 않도록 보장(최초 강제 설치 시 로그 폴더 없음 문제 방지)
+                // 로그 폴더가 삭제되어도 Launcher가 죽지 않도록 보장(최초 강제 설치 시 로그 폴더 없음 문제 방지)
                 string logDir = Path.Combine(Path.GetDirectoryName(Assembly.GetEntryAssembly().Location), "LOG");
                 if (!Directory.Exists(logDir))
                 {
