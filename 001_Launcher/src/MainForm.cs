@@ -133,13 +133,13 @@ namespace Launcher
                 {
                     await Task.Delay(500);
                     WriteLog("Killing canonical client process");
-                    KillProcess(Path.GetFileNameWithoutExtension("RemoteT.exe"));
+                    KillProcess(Path.GetFileNameWithoutExtension(ConfigReader.CanonicalClientExeName));
                     await Task.Delay(500);
 
                     string 경로 = GetRunFolderName();
                     WriteLog("Working directory: " + 경로);
 
-                    string remoteTPath = Path.Combine(경로, "RemoteT.exe");
+                    string remoteTPath = Path.Combine(경로, ConfigReader.CanonicalClientExeName);
                     string remoteTBackupPath = remoteTPath + ".bak";
                     bool didBackup = false;
                     bool shouldEnforceSignature = false;
@@ -183,7 +183,7 @@ namespace Launcher
                     if (string.IsNullOrEmpty(Program.param))
                     {
                         WriteLog($"[Launcher] CRITICAL: param not set, forcing RemoteT.exe");
-                        Program.param = Path.Combine(경로, "RemoteT.exe");
+                        Program.param = Path.Combine(경로, ConfigReader.CanonicalClientExeName);
                     }
 
                     // Signature validation after setting param
@@ -238,7 +238,7 @@ namespace Launcher
                 catch (Exception ex)
                 {
                     WriteLog("ERROR in update sequence: " + ex.Message);
-                    string fallbackPath = Path.Combine(GetRunFolderName(), "RemoteT.exe");
+                    string fallbackPath = Path.Combine(GetRunFolderName(), ConfigReader.CanonicalClientExeName);
                     WriteLog($"[Launcher] update sequence failed; fallback launch target={fallbackPath}");
                     Program.param = fallbackPath;
                 }
@@ -292,7 +292,7 @@ namespace Launcher
                     process.StartInfo.UseShellExecute = false;
 
                     string launchedFileName = Path.GetFileName(filePath);
-                    if (!string.Equals(launchedFileName, "RemoteT.exe", StringComparison.OrdinalIgnoreCase) &&
+                    if (!string.Equals(launchedFileName, ConfigReader.CanonicalClientExeName, StringComparison.OrdinalIgnoreCase) &&
                         !ConfigReader.IsLegacyRandomExeName(launchedFileName))
                     {
                         ConfigReader.MarkHandoffHold(Path.GetDirectoryName(Assembly.GetEntryAssembly().Location));
@@ -349,7 +349,7 @@ namespace Launcher
 
         private string ResolveLaunchTarget(string path, bool isSecurityModeEnabled)
         {
-            string canonicalPath = Path.Combine(path, "RemoteT.exe");
+            string canonicalPath = Path.Combine(path, ConfigReader.CanonicalClientExeName);
 
             if (!isSecurityModeEnabled)
             {
@@ -419,7 +419,7 @@ namespace Launcher
             try
             {
                 string path = GetRunFolderName();
-                string canonicalPath = Path.Combine(path, "RemoteT.exe");
+                string canonicalPath = Path.Combine(path, ConfigReader.CanonicalClientExeName);
                 string backupPath = canonicalPath + ".bak";
 
                 if (!File.Exists(canonicalPath) && File.Exists(backupPath))
@@ -750,7 +750,7 @@ namespace Launcher
                     }
                     else
                     {
-                        KillProcess(Path.GetFileNameWithoutExtension("RemoteT.exe"));
+                        KillProcess(Path.GetFileNameWithoutExtension(ConfigReader.CanonicalClientExeName));
                     }
                     tmr_실행확인.Enabled = false;
                     tmr_실행대기.Enabled = true;
@@ -770,7 +770,7 @@ namespace Launcher
                 string fileName = Program.param;
                 string launchedFileName = Path.GetFileName(fileName ?? "");
                 return !string.IsNullOrWhiteSpace(launchedFileName)
-                    && !string.Equals(launchedFileName, "RemoteT.exe", StringComparison.OrdinalIgnoreCase);
+                    && !string.Equals(launchedFileName, ConfigReader.CanonicalClientExeName, StringComparison.OrdinalIgnoreCase);
             }
             catch
             {
@@ -905,7 +905,7 @@ namespace Launcher
 
         private void KillLaunchTargets()
         {
-            KillProcess(Path.GetFileNameWithoutExtension("RemoteT.exe"));
+            KillProcess(Path.GetFileNameWithoutExtension(ConfigReader.CanonicalClientExeName));
 
             try
             {
@@ -914,7 +914,7 @@ namespace Launcher
 
                 string launchedProcessName = Path.GetFileNameWithoutExtension(fileName);
                 if (string.IsNullOrWhiteSpace(launchedProcessName)) return;
-                if (string.Equals(launchedProcessName, Path.GetFileNameWithoutExtension("RemoteT.exe"), StringComparison.OrdinalIgnoreCase)) return;
+                if (string.Equals(launchedProcessName, Path.GetFileNameWithoutExtension(ConfigReader.CanonicalClientExeName), StringComparison.OrdinalIgnoreCase)) return;
 
                 KillProcess(launchedProcessName);
             }
