@@ -111,7 +111,6 @@ namespace Launcher
                 System.IO.MemoryMappedFiles.MemoryMappedFile testfile = System.IO.MemoryMappedFiles.MemoryMappedFile.OpenExisting(mapName);
                 testfile.Dispose();
 
-                mapName = Path.GetDirectoryName(Assembly.GetEntryAssembly().Location).Replace('\\', '_');
                 mapName = mapName + "INIT";
                 testfile = System.IO.MemoryMappedFiles.MemoryMappedFile.OpenExisting(mapName);
                 testfile.Dispose();
