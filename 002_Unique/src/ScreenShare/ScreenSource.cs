@@ -289,8 +289,6 @@ namespace ScreenShare
         public static byte[] IncreaseSharpnessInYuv(byte[] yuvData, int width, int height, int sharpnessLevel)
         {
             int yIndex = 0;
-            int vIndex = (width * height);
-            int uIndex = vIndex + (width * height) / 4;
             for (int i = 0; i < height; i++)
             {
                 for (int j = 0; j < width; j++)
@@ -371,20 +369,10 @@ namespace ScreenShare
                 {
                     RunCaptureLoop();
                 }
-                catch (System.Exception e)
+                catch (Exception e)
                 {
-                    while (true)
-                    {
-                        string sz = "_thread_Run Error:" + e.Message;
-
-                        for (int j = 0; j < 1; j++)
-                        {
-                            MyLog.WriteLine(sz, default(LogType));
-                            Thread.Sleep(250);
-                        }
-                        break;
-
-                    }
+                    MyLog.WriteLine("_thread_Run Error:" + e.Message, LogType.None);
+                    Thread.Sleep(250);
                 }
             }
         }
@@ -587,13 +575,9 @@ namespace ScreenShare
         {
             try
             {
-                IntPtr ptrCopy = intPtr;
-                int rowPitchCopy = rowPitch;
-                int heightCopy = height;
-
                 // The dispatcher receives the raw BGRA pointer first. Its failures are ignored so
                 // encoding still proceeds.
-                FrameDispatcher.DispatchFrame(ptrCopy, rowPitchCopy, heightCopy);
+                FrameDispatcher.DispatchFrame(intPtr, rowPitch, height);
             }
             catch
             {
