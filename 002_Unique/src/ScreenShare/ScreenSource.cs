@@ -38,7 +38,7 @@ namespace ScreenShare
         private Thread _thread;
         volatile string _lastDiagnosticStage = "";
         long _lastDiagnosticStageUtcTicks = DateTime.UtcNow.Ticks;
-        volatile bool _usagedownflag = false;
+        volatile bool _changedFlag = false;
         volatile bool _useflag = true;
         long _screenSourceIdleFrameBoostUntilUtcTicks;
 
@@ -57,7 +57,7 @@ namespace ScreenShare
             MyLog.WriteLine(string.Format("[ScreenSource] ctor thread={0} apartment={1}", Thread.CurrentThread.ManagedThreadId, Thread.CurrentThread.GetApartmentState()), LogType.UI);
 
             // Capture stays idle until this handler sees the stream switched on.
-            this.Changed += FirstStreamChange;
+            this.Changed += OnStreamChanged;
 
             _thread = new Thread(_thread_Run);
             _thread.IsBackground = true;
@@ -386,11 +386,11 @@ namespace ScreenShare
             double cur_percent = 0.8;
             double org_percent = 0.8;
             bool lowRefreshFlag = false;
-            bool bmpBak = false;
+            bool wasActive = false;
             Stopwatch stp = Stopwatch.StartNew();
             long nextFrameDueTimeMs = 0;
             long cursorBlinkUntilMs = 0;
-            bool resolutionFlag = false;
+            bool boostEnabled = false;
             int monitorIndex = ScreenCapture.MonitorIndex;
             int width;
             int height;
@@ -405,20 +405,20 @@ namespace ScreenShare
                     monitorIndex = ScreenCapture.MonitorIndex;
                     GetImageSize(cur_percent, out width, out height);
                     lowRefreshFlag = false;
-                    bmpBak = false;
+                    wasActive = false;
                     nextFrameDueTimeMs = 0;
 
                     Thread.Sleep(150);
                 }
 
-                if (!_usagedownflag)
+                if (!_changedFlag)
                 {
                     // Clearing these when the stream goes inactive makes the first frame after
                     // reactivation a full capture.
-                    if (bmpBak)
+                    if (wasActive)
                     {
                         lowRefreshFlag = false;
-                        bmpBak = false;
+                        wasActive = false;
                     }
 
                     nextFrameDueTimeMs = 0;
@@ -426,20 +426,20 @@ namespace ScreenShare
                     continue;
                 }
 
-                bmpBak = true;
+                wasActive = true;
                 // The boost window starts when the stream is switched on and lasts
                 // ScreenSourceIdleFrameBoost ms (15 s). During it, change detection waits only 25
                 // ms instead of 1000 ms.
                 bool boostActive = DateTime.UtcNow.Ticks < Interlocked.Read(ref _screenSourceIdleFrameBoostUntilUtcTicks);
-                if (boostActive && !resolutionFlag)
+                if (boostActive && !boostEnabled)
                 {
-                    resolutionFlag = true;
+                    boostEnabled = true;
                     cursorBlinkUntilMs = 0;
                     MyLog.WriteLine("[ScreenSource] Idle frame boost enabled.", LogType.UI);
                 }
-                else if (!boostActive && resolutionFlag)
+                else if (!boostActive && boostEnabled)
                 {
-                    resolutionFlag = false;
+                    boostEnabled = false;
                     MyLog.WriteLine("[ScreenSource] Idle frame boost disabled.", LogType.UI);
                 }
                 // Game remote mode uses 33 ms pacing, about 30 frames per second. Other modes use
@@ -454,7 +454,7 @@ namespace ScreenShare
                 if (nextFrameDueTimeMs == 0 || nowElapsedMs - nextFrameDueTimeMs > capturePacingMs)
                     nextFrameDueTimeMs = nowElapsedMs;
 
-                if (_usagedownflag)
+                if (_changedFlag)
                 {
                     if (Program.MainWindow.g_is_GameRemoteMode)
                     {
@@ -484,7 +484,7 @@ namespace ScreenShare
                             // the sent size follows that rectangle and not width and height.
                             image = ScreenCapture.CropBitmap(image, rt);
 
-                            MovePixelsToImage(image, true);
+                            SendBitmap(image, true);
                         }
 
                         //원격제어의 경우에는 사용시 메모리해제
@@ -508,7 +508,7 @@ namespace ScreenShare
                             {
                                 if (image != null)
                                 {
-                                    MovePixelsToImage(image, false);
+                                    SendBitmap(image, false);
                                 }
 
                                 //원격제어의 경우에는 사용시 메모리해제
@@ -520,20 +520,20 @@ namespace ScreenShare
                             Program.MainWindow.g_sendSuccess = false;
                             // This wait bounds how long change detection blocks: 25 ms during the
                             // boost and 1000 ms otherwise.
-                            ScreenCapture.Capture(resolutionFlag ? ScreenSourceRecentUserInputMs : 1000);
+                            ScreenCapture.Capture(boostEnabled ? ScreenSourceRecentUserInputMs : 1000);
                             // During the boost, full frames are held back until 250 ms after the
                             // last one, which limits forced refreshes to about four per second.
-                            bool allowBigFrame = resolutionFlag && stp.ElapsedMilliseconds >= cursorBlinkUntilMs;
+                            bool allowBigFrame = boostEnabled && stp.ElapsedMilliseconds >= cursorBlinkUntilMs;
 
                             // Outside the boost, a full frame is sent whenever change detection
                             // did not send one. Inside it, the 250 ms gap must also have passed.
-                            if ((!Program.MainWindow.g_sendSuccess && (!resolutionFlag || allowBigFrame)))
+                            if ((!Program.MainWindow.g_sendSuccess && (!boostEnabled || allowBigFrame)))
                             {
                                 using (Bitmap image = ScreenCapture.CaptureScreen(PixelFormat.Format32bppRgb))
                                 {
                                     if (image != null)
                                     {
-                                        if (resolutionFlag)
+                                        if (boostEnabled)
                                         {
                                             // Changing one pixel makes consecutive full frames
                                             // differ, so a frame still goes out even when the
@@ -542,7 +542,7 @@ namespace ScreenShare
                                             cursorBlinkUntilMs = stp.ElapsedMilliseconds + ScreenSourcePostWakeDelayMs;
                                         }
 
-                                        MovePixelsToImage(image, false);
+                                        SendBitmap(image, false);
                                     }
 
                                     //원격제어의 경우에는 사용시 메모리해제
@@ -589,7 +589,7 @@ namespace ScreenShare
                 {
                     using (Mat bgraMat = Mat.FromPixelData(height, width, MatType.CV_8UC4, intPtr, rowPitch))
                     {
-                        if (DispatchBgraMatAsRgbaI420(bgraMat, width, height, ColorConversionCodes.BGRA2YUV_I420))
+                        if (DispatchBgraMatAsI420(bgraMat, width, height, ColorConversionCodes.BGRA2YUV_I420))
                             return;
                     }
                 }
@@ -652,7 +652,7 @@ namespace ScreenShare
             }
         }
 
-        private void MovePixelsToImage(Bitmap bmp, bool evenChanged)
+        private void SendBitmap(Bitmap bmp, bool evenChanged)
         {
             // The native I420 path is tried first. The managed byte-array path runs only when it
             // returns false.
@@ -696,7 +696,7 @@ namespace ScreenShare
                 bitmapData = bmp.LockBits(new Rectangle(0, 0, bmp.Width, bmp.Height), ImageLockMode.ReadOnly, pixelFormat);
                 using (Mat sourceMat = Mat.FromPixelData(bmp.Height, bmp.Width, matType, bitmapData.Scan0, bitmapData.Stride))
                 {
-                    return DispatchBgraMatAsRgbaI420(sourceMat, bmp.Width, bmp.Height, conversionCode);
+                    return DispatchBgraMatAsI420(sourceMat, bmp.Width, bmp.Height, conversionCode);
                 }
             }
             catch (Exception ex)
@@ -711,7 +711,7 @@ namespace ScreenShare
             }
         }
 
-        private bool DispatchBgraMatAsRgbaI420(Mat bgraMat, int width, int height, ColorConversionCodes toRgbaCode)
+        private bool DispatchBgraMatAsI420(Mat bgraMat, int width, int height, ColorConversionCodes conversionCode)
         {
             try
             {
@@ -719,7 +719,7 @@ namespace ScreenShare
                 // a disposed converter.
                 lock (_nativeDispatchLock)
                 {
-                    var result = _i420Converter.ConvertToYuv(bgraMat, width, height, toRgbaCode);
+                    var result = _i420Converter.ConvertToYuv(bgraMat, width, height, conversionCode);
 
                     if (UseNextEngine)
                     {
@@ -773,11 +773,11 @@ namespace ScreenShare
             }
         }
 
-        private void FirstStreamChange(bool changed)
+        private void OnStreamChanged(bool changed)
         {
             // This flag gates all capturing in RunCaptureLoop. Turning it on also starts the 15 s
             // boost window.
-            _usagedownflag = changed;
+            _changedFlag = changed;
             if (changed)
             {
                 Interlocked.Exchange(ref _screenSourceIdleFrameBoostUntilUtcTicks, DateTime.UtcNow.AddMilliseconds(ScreenSourceIdleFrameBoost).Ticks);
@@ -814,7 +814,7 @@ namespace ScreenShare
                 ResetProcessingStage(ResourceStrings.LookupString(14915));
                 emitChanged(true);
                 ResetProcessingStage(ResourceStrings.LookupString(14779));
-                MyLog.WriteLine(string.Format(ResourceStrings.LookupString(14966), stopwatch.ElapsedMilliseconds, _usagedownflag), LogType.UI);
+                MyLog.WriteLine(string.Format(ResourceStrings.LookupString(14966), stopwatch.ElapsedMilliseconds, _changedFlag), LogType.UI);
                 return true;
             }
             catch (Exception ex)
@@ -848,7 +848,7 @@ namespace ScreenShare
                 thread == null ? -1 : thread.ManagedThreadId,
                 thread != null && thread.IsAlive,
                 _useflag,
-                _usagedownflag,
+                _changedFlag,
                 _track == null);
         }
 
