@@ -185,7 +185,7 @@ public class ScreenCaptureTests
     public void WithoutDesktopDuplication_CapturesGiveNothingAndMonitorsOutOfRangeAreRefused()
     {
         Assert.Null(ScreenCapture.CaptureBitmap(100, 100, 0));
-        Assert.Null(ScreenCapture.CaptureNv12(100, 100));
+        Assert.Null(ScreenCapture.CaptureI420(100, 100));
         Assert.False(ScreenCapture.Capture(0));
         Assert.False(ScreenCapture.SwitchMonitor(-1));
         Assert.False(ScreenCapture.SwitchMonitor(ScreenCapture.MonitorCount));

@@ -148,8 +148,6 @@ static class ScreenCapture
     {
         lock (_managerLock)
         {
-        try
-        {
             try
             {
                 if (manager == null) InitializeCapture();
@@ -166,10 +164,10 @@ static class ScreenCapture
                     if (targetWidth > 0 && targetWidth != manager.Width)
                     {
                         // 不改变 src，生成缩放后的矩阵，再转 Bitmap 并 dispose
-                        using (var flipped = new OpenCvSharp.Mat())
+                        using (var resized = new OpenCvSharp.Mat())
                         {
-                            OpenCvSharp.Cv2.Resize(src, flipped, new OpenCvSharp.Size(targetWidth, targetHeight), 0, 0, OpenCvSharp.InterpolationFlags.Linear);
-                            return flipped.ToBitmap();
+                            OpenCvSharp.Cv2.Resize(src, resized, new OpenCvSharp.Size(targetWidth, targetHeight), 0, 0, OpenCvSharp.InterpolationFlags.Linear);
+                            return resized.ToBitmap();
                         }
                     }
                     else
@@ -180,8 +178,6 @@ static class ScreenCapture
             }
             catch (AccessViolationException) { }
             catch { }
-        }
-        finally{}
 
             return null;
         }
@@ -219,58 +215,55 @@ static class ScreenCapture
     /// does not stall.
     /// </summary>
     [HandleProcessCorruptedStateExceptions, SecurityCritical]
-    public static byte[] CaptureNv12(int targetWidth, int targetHeight)
+    public static byte[] CaptureI420(int targetWidth, int targetHeight)
     {
         lock (_managerLock)
         {
-        try
-        {
-            if (manager == null) InitializeCapture();
-            
-            using (var src = new OpenCvSharp.Mat(manager.Height, manager.Width, OpenCvSharp.MatType.CV_8UC4))
+            try
             {
-                bool ok = manager.Capture(src.Data, 50);
-                if (!ok) return null;
+                if (manager == null) InitializeCapture();
+            
+                using (var src = new OpenCvSharp.Mat(manager.Height, manager.Width, OpenCvSharp.MatType.CV_8UC4))
+                {
+                    bool ok = manager.Capture(src.Data, 50);
+                    if (!ok) return null;
 
-                // 按需缩放
-                if (targetWidth == manager.Width)
-                {
-                    // An I420 Mat has height*3/2 rows of single-byte width. CvtColor reallocates
-                    // the destination to that shape, for example 1620x1920 for 1080p.
-                    var resized = new OpenCvSharp.Mat(manager.Height + manager.Height / 2, manager.Width, OpenCvSharp.MatType.CV_8UC4);
-                    OpenCvSharp.Cv2.CvtColor(src, resized, OpenCvSharp.ColorConversionCodes.BGR2YUV_I420);
-                    byte[] data = new byte[manager.Width * manager.Height * 3 / 2];
-                    Marshal.Copy(resized.Data, data, 0, data.Length);
-                    resized.Release();
-                    return data;
-                }
-                else
-                {
-                    // 为了 Resize 的 dsize 与缓冲区一致，建议使用精确值
-                    using (var resized = new OpenCvSharp.Mat())
+                    // 按需缩放
+                    if (targetWidth == manager.Width)
                     {
-                        OpenCvSharp.Cv2.Resize(src, resized, new OpenCvSharp.Size(targetWidth, targetHeight), 0, 0, OpenCvSharp.InterpolationFlags.Linear);
-                        // Odd dimensions lose a row through integer division, so width and height
-                        // should be even.
-                        var finalMat = new OpenCvSharp.Mat(targetHeight + targetHeight / 2, targetWidth, OpenCvSharp.MatType.CV_8UC4);
-                        OpenCvSharp.Cv2.CvtColor(resized, finalMat, OpenCvSharp.ColorConversionCodes.BGR2YUV_I420);
-
-                        byte[] data = new byte[targetWidth * targetHeight * 3 / 2];
-                        Marshal.Copy(finalMat.Data, data, 0, data.Length);
-                        finalMat.Release();
-                        resized.Release();
+                        // An I420 Mat has height*3/2 rows of single-byte width. CvtColor reallocates
+                        // the destination to that shape, for example 1620x1920 for 1080p.
+                        var i420 = new OpenCvSharp.Mat(manager.Height + manager.Height / 2, manager.Width, OpenCvSharp.MatType.CV_8UC4);
+                        OpenCvSharp.Cv2.CvtColor(src, i420, OpenCvSharp.ColorConversionCodes.BGR2YUV_I420);
+                        byte[] data = new byte[manager.Width * manager.Height * 3 / 2];
+                        Marshal.Copy(i420.Data, data, 0, data.Length);
+                        i420.Release();
                         return data;
+                    }
+                    else
+                    {
+                        // 为了 Resize 的 dsize 与缓冲区一致，建议使用精确值
+                        using (var resized = new OpenCvSharp.Mat())
+                        {
+                            OpenCvSharp.Cv2.Resize(src, resized, new OpenCvSharp.Size(targetWidth, targetHeight), 0, 0, OpenCvSharp.InterpolationFlags.Linear);
+                            // Odd dimensions lose a row through integer division, so width and height
+                            // should be even.
+                            var finalMat = new OpenCvSharp.Mat(targetHeight + targetHeight / 2, targetWidth, OpenCvSharp.MatType.CV_8UC4);
+                            OpenCvSharp.Cv2.CvtColor(resized, finalMat, OpenCvSharp.ColorConversionCodes.BGR2YUV_I420);
+
+                            byte[] data = new byte[targetWidth * targetHeight * 3 / 2];
+                            Marshal.Copy(finalMat.Data, data, 0, data.Length);
+                            finalMat.Release();
+                            resized.Release();
+                            return data;
+                        }
                     }
                 }
             }
-        }
-        catch (AccessViolationException) { }
-        catch { }
-        finally
-        {
-        }
+            catch (AccessViolationException) { }
+            catch { }
 
-        return null;
+            return null;
         }
     }
 
