@@ -292,8 +292,7 @@ namespace Unique.Macro.Util.Path
                 {
                     // The user's temp path normally exists already; the existence check only
                     // covers the case where it doesn't.
-                    string val = System.IO.Path.GetTempPath();
-                    _path_temp = val;
+                    _path_temp = System.IO.Path.GetTempPath();
                     if (!Directory.Exists(_path_temp))
                         Directory.CreateDirectory(_path_temp);
                 }
@@ -310,8 +309,7 @@ namespace Unique.Macro.Util.Path
             {
                 if (string.IsNullOrWhiteSpace(_path_system))
                 {
-                    string val = Environment.SystemDirectory;
-                    _path_system = val;
+                    _path_system = Environment.SystemDirectory;
                     if (!Directory.Exists(_path_system))
                         Directory.CreateDirectory(_path_system);
                 }
