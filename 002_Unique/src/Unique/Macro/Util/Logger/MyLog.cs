@@ -85,8 +85,7 @@ namespace Unique.Macro.Util.Logger
                         ownerForm.Invoke(new MethodInvoker(() => Log(message, color, logType)));
                         return;
                     }
-                    int TextLength = 0;
-                    TextLength = logTextBox.Lines.Length;
+                    int TextLength = logTextBox.Lines.Length;
 
                     // When the box holds more than maxLines lines it is emptied completely instead
                     // of trimmed. With the default 1000, the 1001st line clears the box before the
@@ -147,7 +146,7 @@ namespace Unique.Macro.Util.Logger
 
 
 
-        #region .
+        #region File
         public static void Write_FILE(string str, bool use_구분자)
         {
             // When no file name is bound, this default name gives one file per day and per
